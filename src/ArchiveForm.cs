@@ -239,6 +239,7 @@ namespace TordeLio
                 else if (key == "Size") { long n; if (long.TryParse(val, out n)) { cur.RawSize = n; cur.Size = FormatSize(n); } }
                 else if (key == "Modified") cur.Modified = val;
                 else if (key == "Folder") cur.IsDir = val == "+";
+                else if (key == "Attributes" && val.Split(' ')[0].IndexOf('D') >= 0) cur.IsDir = true;   // 7z 格式没有 Folder 行，看属性里的 D
             }
             if (cur != null && cur.Path != "") list.Add(cur);
             return list;

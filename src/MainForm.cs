@@ -58,6 +58,7 @@ namespace TordeLio {
             lblAuth.Text = "双击文件夹行可展开看里面的内容；选中后右键可改压缩包内的名字；压缩默认 zip";
             head.Controls.Add(title);
             head.Controls.Add(lblAuth);
+            lblAuth.Click += delegate { ShowAuth(); };
             Controls.Add(head);
 
             int ih = (int)Math.Ceiling(NormalFont.GetHeight()) + 9;
@@ -522,7 +523,7 @@ namespace TordeLio {
             }
             catch { return ""; }
         }
-        private static string FormatSize(long n) {
+        internal static string FormatSize(long n) {
             if (n >= 1073741824L) return (n / 1024.0 / 1024 / 1024).ToString("0.00") + " GB";
             if (n >= 1048576L) return (n / 1024.0 / 1024).ToString("0.0") + " MB";
             if (n >= 1024L) return (n / 1024.0).ToString("0") + " KB";
