@@ -148,7 +148,7 @@ namespace TordeLio
                     foreach (string[] x in rows)
                     {
                         ArcEntry a = new ArcEntry();
-                        a.Path = x[0]; a.Size = x[1]; a.Modified = x[2];
+                        a.Path = x[0].TrimEnd('/'); a.IsDir = x[0].EndsWith("/"); a.Size = x[1]; a.Modified = x[2];
                         long nn; if (long.TryParse(x[4], out nn)) a.RawSize = nn;
                         native.Add(a);
                     }
@@ -306,7 +306,9 @@ namespace TordeLio
             string cmd = "x \"" + archive + "\" -o\"" + to + "\" -y" + SevenZip.Pw(pass) + " -scsUTF-8"
                          + (single == "" ? "" : " \"" + single + "\"");
             Cursor = Cursors.WaitCursor;
-            int code = SevenZip.Run(cmd, null, null);
+            int code;
+            try { code = SevenZip.Run(cmd, null, null); }
+            catch (Exception ex) { Cursor = Cursors.Default; MessageBox.Show("解压失败：" + ex.Message, "garvera"); return; }
             Cursor = Cursors.Default;
             // 7-Zip exit code 1 is a non-fatal warning, so it is reported as done.
             if (code == 0 || code == 1)

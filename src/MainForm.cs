@@ -435,11 +435,11 @@ namespace TordeLio {
         private void ToggleChildren(ListViewItem it, Entry en) {
             int start = it.Index;
             if (it.Name == "open") {
-                // 折叠：移除紧跟在后面的子项
-                int j = start + 1;
+                // 折叠：移除紧跟在后面、缩进比它深的子项
+                int j = start + 1, own = it.Text.Length - it.Text.TrimStart(' ').Length;
                 while (j < lvFiles.Items.Count) {
                     Entry ce = lvFiles.Items[j].Tag as Entry;
-                    if (ce == null || !ce.Child) break;
+                    if (ce == null || !ce.Child || lvFiles.Items[j].Text.Length - lvFiles.Items[j].Text.TrimStart(' ').Length <= own) break;
                     lvFiles.Items.RemoveAt(j);
                 }
                 it.Name = "";
@@ -621,7 +621,11 @@ namespace TordeLio {
                         code = ZipEngine.Create(outFile, pathsL, names, level, SetProgress, LogLine);
                     }
                     else {
+                        File.Delete(outFile);   // 已确认覆盖：重新生成，不在旧包上追加
                         code = SevenZip.Run("a -t" + fmt + " \"" + outFile + "\" @\"" + list + "\" -mx=" + level + " -bsp1 -y -scsUTF-8" + pwArg + hideArg, SetProgress, LogLine);
+                        string rn = "";   // 7-Zip 压好后再按自定义名称改名
+                        foreach (KeyValuePair<string, string> kv in names) rn += " \"" + Path.GetFileName(kv.Key.TrimEnd('\\', '/')) + "\" \"" + kv.Value + "\"";
+                        if ((code == 0 || code == 1) && rn != "") code = SevenZip.Run("rn \"" + outFile + "\"" + rn + " -y -scsUTF-8" + pwArg, SetProgress, LogLine);
                     }
                     FinishCompress(code, outFile);
                 }
@@ -667,9 +671,9 @@ namespace TordeLio {
             bar.Value = 0;
             log.AppendText("开始解压：" + arc + "\r\n");
             string pwX = SevenZip.Pw(txtPwX.Text ?? "");
+            string plain = txtPwX.Text ?? "";
             new System.Threading.Thread(delegate() {
                 try {
-                    string plain = txtPwX.Text ?? "";
                     int code;
                     // 没填密码的 zip 用内置引擎，不依赖外部工具
                     if (plain == "" && ZipEngine.CanHandle(arc) && ZipEngine.IsPlainZip(arc))
@@ -721,7 +725,7 @@ namespace TordeLio {
         // ---- 检查更新 ----
         private void CheckUpdate(bool silent) {
             new System.Threading.Thread(delegate() {
-                string txt = Net.GetText("http://www.update-host.example/zip_update.txt", 6000);
+                string txt = Net.GetText("https://www.update-host.example/zip_update.txt", 6000);
                 if (txt.Trim() == "") {
                     if (!silent) MessageBox.Show("暂时连不上更新服务器，请稍后再试。", "garvera", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
@@ -737,12 +741,12 @@ namespace TordeLio {
                 string note = d.ContainsKey("note") ? d["note"] : "";
                 string url = d.ContainsKey("url") ? d["url"] : "";
                 string page = d.ContainsKey("page") ? d["page"] : "http://www.update-host.example/";
-                if (build == "" || string.CompareOrdinal(build, "20261211.9") <= 0) {
+                if (build == "" || !Version.TryParse(build, out Version bv) || bv <= new Version(20261211, 9)) {
                     if (!silent) MessageBox.Show("当前已是最新版本（V1.3 · 20261211.9）。", "garvera");
                     return;
                 }
                 string sha = d.ContainsKey("sha256") ? d["sha256"] : "";
-                bool auto = url.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
+                bool auto = sha != "" && url.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);   // 没给 sha256 不自动安装
                 this.Invoke(new Action(delegate() {
                     string msg = "发现新版本：" + (ver == "" ? build : ver) + "\r\n当前版本：V1.3（20261211.9）";
                     if (note != "") msg += "\r\n\r\n更新说明：\r\n" + note.Replace("\\n", "\r\n");
@@ -770,7 +774,7 @@ namespace TordeLio {
                 MessageBox.Show("下载更新失败：" + ex.Message + "\r\n可到网站下载页手动下载。", "garvera", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
-            // 校验 sha256（服务器没给就跳过）
+            // 校验 sha256（没给 sha256 的不会走到自动更新）
             if (sha != "") {
                 string got = "";
                 try {

@@ -15,6 +15,7 @@ namespace TordeLio
         /// </summary>
         public static string Ask(IWin32Window owner, string title, string label, string def)
         {
+            using (Font font = new Font("Microsoft YaHei UI", 9f))
             using (Form f = new Form())
             {
                 f.Text = title;
@@ -22,7 +23,7 @@ namespace TordeLio
                 f.StartPosition = FormStartPosition.CenterParent;
                 f.MinimizeBox = false; f.MaximizeBox = false; f.ShowIcon = false;
                 f.ClientSize = new Size(420, 128);
-                f.Font = new Font("Microsoft YaHei UI", 9f);
+                f.Font = font;
                 f.BackColor = Color.White;
                 Label l = new Label(); l.Text = label; l.SetBounds(16, 14, 388, 20);
                 TextBox tb = new TextBox(); tb.Text = def ?? ""; tb.SetBounds(16, 38, 388, 23);

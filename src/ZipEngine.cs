@@ -38,12 +38,11 @@ namespace TordeLio {
             catch { return false; }
         }
 
-        // 每个文件一行：内部路径、大小、修改时间、压缩后大小、字节数
+        // 每个条目一行：内部路径（文件夹以 / 结尾）、大小、修改时间、压缩后大小、字节数
         public static List<string[]> List(string archive) {
             List<string[]> rows = new List<string[]>();
             using (ZipArchive z = ZipFile.OpenRead(archive)) {
                 foreach (ZipArchiveEntry e in z.Entries) {
-                    if (e.FullName.EndsWith("/")) continue;
                     rows.Add(new string[] { e.FullName, MainForm.FormatSize(e.Length), e.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss"),
                                             e.CompressedLength.ToString(), e.Length.ToString() });
                 }

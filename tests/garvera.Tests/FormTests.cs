@@ -1,3 +1,5 @@
+using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,6 +14,13 @@ namespace TordeLio.Tests {
         }
         private static void Call(object o, string name, params object[] args) {
             o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
+        }
+        // 替用户回答弹出的对话框（MessageBox）
+        private static Timer Answer(DialogResult r) {
+            Timer t = new Timer { Interval = 100 };
+            t.Tick += delegate { foreach (Form m in new ArrayList(Application.OpenForms)) if (m.Modal) m.DialogResult = r; };
+            t.Start();
+            return t;
         }
 
         [Fact]
@@ -44,6 +53,27 @@ namespace TordeLio.Tests {
         }
 
         [Fact]
+        public void PasswordZipReplacesOldArchiveAndKeepsCustomName() {
+            string root = TestDir.Make();
+            string outFile = Path.Combine(root, "out.zip"), dir = Path.Combine(root, "x");
+            SevenZip.Run("a -tzip \"" + outFile + "\" \"" + Path.Combine(root, "docs") + "\"", null, null);   // 已有的旧包
+            using (MainForm f = new MainForm()) {
+                f.Show();
+                Call(f, "AddPaths", (object)new[] { Path.Combine(root, "a.txt") });
+                object en = Get<ListView>(f, "lvFiles").Items[0].Tag;
+                en.GetType().GetField("Pack").SetValue(en, "b.txt");   // 同「重命名」
+                Get<TextBox>(f, "txtPw").Text = "pw1";
+                Get<TextBox>(f, "txtOut").Text = outFile;
+                using (Answer(DialogResult.Yes)) {   // 覆盖：是
+                    Call(f, "StartCompress");
+                    while (Get<bool>(f, "busy")) Application.DoEvents();
+                }
+            }
+            Assert.Equal(0, SevenZip.Run("x \"" + outFile + "\" -o\"" + dir + "\" -y" + SevenZip.Pw("pw1"), null, null));
+            Assert.Equal(new[] { "b.txt" }, Directory.GetFileSystemEntries(dir).Select(Path.GetFileName));
+        }
+
+        [Fact]
         public void ArchiveNameIsNumberedWhenTaken() {
             string root = TestDir.Make();
             Assert.Equal(Path.Combine(root, "docs.7z"), MainForm.BuildArchiveName(Path.Combine(root, "docs"), "7z"));
@@ -68,6 +98,12 @@ namespace TordeLio.Tests {
                 Assert.Equal("文件", rows["docs/sub/中文名.txt"]);
                 Assert.StartsWith("共 2 个文件、3 个文件夹，原始大小 17 B", Get<Label>(f, "lblInfo").Text);
                 Assert.EndsWith("已用密码打开", Get<Label>(f, "lblInfo").Text);
+
+                string path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", "");   // 找不到 7-Zip：提示失败，不抛出
+                try { using (Answer(DialogResult.OK)) Call(f, "Extract", "", true); }
+                finally { Environment.SetEnvironmentVariable("PATH", path); }
+                Assert.Equal(Cursors.Default, f.Cursor);
             }
         }
     }

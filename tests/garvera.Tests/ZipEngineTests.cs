@@ -17,8 +17,8 @@ namespace TordeLio.Tests {
             Assert.True(ZipEngine.IsPlainZip(zip));
 
             List<string[]> rows = ZipEngine.List(zip).OrderBy(r => r[0], StringComparer.Ordinal).ToList();
-            Assert.Equal(new[] { "docs/sub/中文名.txt", "报告.txt" }, rows.Select(r => r[0]));
-            Assert.Equal(new[] { "5 B", "5" }, new[] { rows[1][1], rows[1][4] });
+            Assert.Equal(new[] { "docs/", "docs/empty/", "docs/sub/", "docs/sub/中文名.txt", "报告.txt" }, rows.Select(r => r[0]));
+            Assert.Equal(new[] { "5 B", "5" }, new[] { rows[4][1], rows[4][4] });
 
             string dir = Path.Combine(root, "out");
             for (int i = 0; i < 2; i++)   // 第二次覆盖已有文件
