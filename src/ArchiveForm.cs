@@ -175,8 +175,7 @@ namespace TordeLio
                                         : "读不到内容（错误码 " + code + "），文件可能损坏或格式不受支持。";
                 return;
             }
-            long total = 0; int files = 0, dirs = 0;
-            FillList(items, ref total, ref files, ref dirs);
+            FillList(items);
         }
 
         private void FillList(List<ArcEntry> items)

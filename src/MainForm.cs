@@ -518,8 +518,7 @@ namespace TordeLio {
         private static string DirOrSize(string path) {
             try {
                 if (Directory.Exists(path)) return "文件夹";
-                long n = new FileInfo(path).Length;
-                return FormatSize(n);
+                return FormatSize(new FileInfo(path).Length);
             }
             catch { return ""; }
         }
@@ -535,9 +534,8 @@ namespace TordeLio {
             if (lvFiles.Items.Count == 0) return;
             Entry en = lvFiles.Items[0].Tag as Entry;
             if (en == null) return;
-            string p = en.Path;
             string fmt = cmbFmt.SelectedItem == null ? "zip" : cmbFmt.SelectedItem.ToString();
-            txtOut.Text = BuildArchiveName(p, fmt);
+            txtOut.Text = BuildArchiveName(en.Path, fmt);
         }
         public static string BuildArchiveName(string path, string fmt) {
             string p = path.TrimEnd('\\');
@@ -590,13 +588,12 @@ namespace TordeLio {
                 cmbFmt.SelectedIndex = 0;
                 log.AppendText("有自定义名称，本次改用 zip 格式压缩。\r\n");
             }
-            List<string> pathsL = paths;
             string outFile = txtOut.Text.Trim();
             if (outFile != "") {
                 string ext = Path.GetExtension(outFile); // 处理格式与输出扩展名保持一致
                 if (!string.Equals(ext, "." + fmt, StringComparison.OrdinalIgnoreCase)) { outFile = Path.ChangeExtension(outFile, fmt); txtOut.Text = outFile; }
             }
-            if (outFile == "") { outFile = BuildArchiveName(pathsL[0], fmt); txtOut.Text = outFile; }
+            if (outFile == "") { outFile = BuildArchiveName(paths[0], fmt); txtOut.Text = outFile; }
             try {
                 string dir = Path.GetDirectoryName(outFile);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
@@ -615,10 +612,10 @@ namespace TordeLio {
             new System.Threading.Thread(delegate() {
                 string list = Path.Combine(Path.GetTempPath(), "tordelio_" + Guid.NewGuid().ToString("N") + ".txt");
                 try {
-                    File.WriteAllText(list, string.Join("\r\n", pathsL.ToArray()), new UTF8Encoding(false));
+                    File.WriteAllText(list, string.Join("\r\n", paths.ToArray()), new UTF8Encoding(false));
                     int code;
                     if (fmt == "zip" && pw == "") {
-                        code = ZipEngine.Create(outFile, pathsL, names, level, SetProgress, LogLine);
+                        code = ZipEngine.Create(outFile, paths, names, level, SetProgress, LogLine);
                     }
                     else {
                         File.Delete(outFile);   // 已确认覆盖：重新生成，不在旧包上追加
