@@ -306,12 +306,12 @@ namespace TordeLio {
 
         // 字体大时按比例放大整个窗口；逻辑仍按旧坐标布局，避免文字被挡住
         internal static float UiScale() {
-            float fh = new Font("Microsoft YaHei UI", 9).GetHeight();
+            float fh = NormalFont.GetHeight();
             float s = fh / 15.24f;                   // 96dpi 基准
             if (s < 0.9f) s = 0.9f;
             if (s > 2.0f) s = 2.0f;
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-            float cap = Math.Min((wa.Width - 40) / (float)736, (wa.Height - 70) / (float)775);
+            float cap = Math.Min((wa.Width - 40) / 736f, (wa.Height - 70) / 775f);
             if (s > cap && cap > 0.9f) s = cap;       // 别超出屏幕
             return s;
         }
