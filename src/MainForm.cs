@@ -758,7 +758,7 @@ namespace TordeLio {
 
         // 下载 + 校验 + 批处理替换，成功启动后退出
         private void ApplyUpdate(string url, string sha) {
-            string cur = System.Windows.Forms.Application.ExecutablePath;
+            string cur = Application.ExecutablePath;
             string tmp = Path.Combine(Path.GetTempPath(), "tordelio_new.exe");
             try {
                 if (File.Exists(tmp)) File.Delete(tmp);
@@ -775,7 +775,7 @@ namespace TordeLio {
             if (sha != "") {
                 string got = "";
                 try {
-                    using (FileStream fs = System.IO.File.OpenRead(tmp))
+                    using (FileStream fs = File.OpenRead(tmp))
                     using (System.Security.Cryptography.SHA256 sh = System.Security.Cryptography.SHA256.Create())
                         got = BitConverter.ToString(sh.ComputeHash(fs)).Replace("-", "").ToUpperInvariant();
                 } catch { }
