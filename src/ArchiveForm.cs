@@ -51,15 +51,15 @@ namespace TordeLio
             Font = new Font("Microsoft YaHei UI", 9f);
             BackColor = Color.FromArgb(242, 247, 252);
 
-            Panel parch = new Panel(); parch.SetBounds(0, 0, 760, 58); parch.BackColor = Color.FromArgb(16, 60, 92);
+            Panel head = new Panel(); head.SetBounds(0, 0, 760, 58); head.BackColor = Color.FromArgb(16, 60, 92);
             Label fname = new Label();
             fname.Text = Path.GetFileName(arc);
             fname.Font = new Font("Microsoft YaHei UI", 13f, FontStyle.Bold); fname.ForeColor = Color.White;
             fname.SetBounds(18, 8, 720, 24);
             lblInfo = new Label(); lblInfo.ForeColor = Color.FromArgb(198, 226, 236);
             lblInfo.SetBounds(18, 32, 720, 18); lblInfo.Text = "正在读取…";
-            parch.Controls.Add(fname); parch.Controls.Add(lblInfo);
-            Controls.Add(parch);
+            head.Controls.Add(fname); head.Controls.Add(lblInfo);
+            Controls.Add(head);
 
             lv = new ListView();
             lv.SetBounds(18, 68, 724, 356);
