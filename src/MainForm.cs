@@ -434,12 +434,15 @@ namespace TordeLio {
         }
         private void ToggleChildren(ListViewItem it, Entry en) {
             int start = it.Index;
+            // 父项的缩进：折叠时比较，展开时再多加一级
+            int lead = 0;
+            while (lead < it.Text.Length && it.Text[lead] == ' ') lead++;
             if (it.Name == "open") {
                 // 折叠：移除紧跟在后面、缩进比它深的子项
-                int j = start + 1, own = it.Text.Length - it.Text.TrimStart(' ').Length;
+                int j = start + 1;
                 while (j < lvFiles.Items.Count) {
                     Entry ce = lvFiles.Items[j].Tag as Entry;
-                    if (ce == null || !ce.Child || lvFiles.Items[j].Text.Length - lvFiles.Items[j].Text.TrimStart(' ').Length <= own) break;
+                    if (ce == null || !ce.Child || lvFiles.Items[j].Text.Length - lvFiles.Items[j].Text.TrimStart(' ').Length <= lead) break;
                     lvFiles.Items.RemoveAt(j);
                 }
                 it.Name = "";
@@ -448,9 +451,6 @@ namespace TordeLio {
             string[] items;
             try { items = Directory.GetFileSystemEntries(en.Path); }
             catch (Exception ex) { MessageBox.Show("读不到这个文件夹：" + ex.Message, "garvera"); return; }
-            // 取父项的缩进再多加一级
-            int lead = 0;
-            while (lead < it.Text.Length && it.Text[lead] == ' ') lead++;
             string indent = new string(' ', lead + 4);
             Array.Sort(items, StringComparer.OrdinalIgnoreCase);
             int n = 0;
