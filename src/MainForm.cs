@@ -667,8 +667,8 @@ namespace TordeLio {
             busy = true;
             bar.Value = 0;
             log.AppendText("开始解压：" + arc + "\r\n");
-            string pwX = SevenZip.Pw(txtPwX.Text ?? "");
             string plain = txtPwX.Text ?? "";
+            string pwX = SevenZip.Pw(plain);
             new System.Threading.Thread(delegate() {
                 try {
                     int code;
